@@ -777,6 +777,17 @@ namespace TFELauncher
 
         private void updateProgressTotal()
         {
+            if (formLaunch.progressBarTotal.InvokeRequired)
+            {
+                SetProgressCallbackTotal d = new SetProgressCallbackTotal(updateProgressTotal);
+                formLaunch.BeginInvoke(d);
+            }
+            else
+            {
+                // The value must be 0–100 or the ProgressBar throws. The running sums are
+                // estimates that can pass lTotalSize, so the share is kept within that range.
+                formLaunch.progressBarTotal.Value = Convert.ToInt32(Math.Max(0, Math.Min(100, fSizeCurrentTotal / lTotalSize * 100)));
+            }
         }
 
 		/// <summary>
@@ -1033,7 +1044,7 @@ namespace TFELauncher
             strPaths.Push(strFolder);
             while (!Directory.Exists(strFolder))
             {
-                int index = strFolder.LastIndexOf("\\");
+                int index = strFolder.LastIndexOf(Path.DirectorySeparatorChar);
                 strFolder = strFolder.Substring(0, index);
             }
             // Only the original folder is ever pushed, so this loop makes one CreateDirectory

@@ -31,6 +31,7 @@ namespace TFELauncher
 			this.labelStatus = new System.Windows.Forms.Label();
 			this.labelData = new System.Windows.Forms.Label();
 			this.progressBar = new System.Windows.Forms.ProgressBar();
+			this.progressBarTotal = new System.Windows.Forms.ProgressBar();
 			this.SuspendLayout();
 			// 
 			// labelStatus
@@ -55,13 +56,20 @@ namespace TFELauncher
 			this.progressBar.Size = new System.Drawing.Size(460, 23);
 			this.progressBar.TabIndex = 2;
 			// 
+			// progressBarTotal
+			// 
+			this.progressBarTotal.Location = new System.Drawing.Point(12, 87);
+			this.progressBarTotal.Name = "progressBarTotal";
+			this.progressBarTotal.Size = new System.Drawing.Size(460, 23);
+			this.progressBarTotal.TabIndex = 3;
+			// 
 			// LaunchForm
 			// 
-			this.ClientSize = new System.Drawing.Size(484, 96);
-			this.ControlBox = false;
+			this.ClientSize = new System.Drawing.Size(484, 122);
 			this.Controls.Add(this.labelStatus);
 			this.Controls.Add(this.labelData);
 			this.Controls.Add(this.progressBar);
+			this.Controls.Add(this.progressBarTotal);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
 			this.Name = "LaunchForm";
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
@@ -75,5 +83,6 @@ namespace TFELauncher
 		public System.Windows.Forms.Label labelStatus;
 		public System.Windows.Forms.Label labelData;
 		public System.Windows.Forms.ProgressBar progressBar;
+		public System.Windows.Forms.ProgressBar progressBarTotal;
 	}
 }

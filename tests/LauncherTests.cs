@@ -17,7 +17,7 @@ namespace TFELauncher.Tests
 	/// Each test installs a new game folder and registry, as the installers leave them, and clicks
 	/// the buttons of the main window. HOME and MONO_REGISTRY_PATH point at temporary folders.
 	/// </summary>
-	public class LauncherTests
+	public class LauncherTests : IDisposable
 	{
 		static readonly string strGames = (Environment.Is64BitOperatingSystem ? "SOFTWARE\\Wow6432Node" : "SOFTWARE") + "\\Microsoft\\Microsoft Games\\Age of Empires 3";
 		readonly string strGame = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + "/";
@@ -42,6 +42,22 @@ namespace TFELauncher.Tests
 				myReg.SetValue(strName, "0");
 			main = new TFEMain();
 			main.Show();
+		}
+
+		public void Dispose()
+		{
+			main.Dispose();
+		}
+
+		static void writeFile(string strFile)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(strFile));
+			File.WriteAllText(strFile, strFile);
+		}
+
+		static string flag(string strName)
+		{
+			return Registry.LocalMachine.OpenSubKey("SOFTWARE\\TELVALIN\\TFE").GetValue(strName).ToString();
 		}
 
 		/// <summary>
@@ -79,6 +95,13 @@ namespace TFELauncher.Tests
 			return messages;
 		}
 
+		void assertRefused(string strButton, string strMessage)
+		{
+			List<string> messages = click(strButton);
+			Assert.Single(messages);
+			Assert.Contains(strMessage, messages[0]);
+		}
+
 		[Fact]
 		public void StartIsRefusedUntilGameAndExpansionsAreInstalled()
 		{
@@ -87,12 +110,84 @@ namespace TFELauncher.Tests
 			{
 				Registry.LocalMachine.DeleteSubKeyTree(strGames + cases[i, 0]);
 				foreach (string strButton in new string[] { "buttonTFE", "buttonTFE", "buttonTAD", "buttonTAD" })
-				{
-					List<string> messages = click(strButton);
-					Assert.Single(messages);
-					Assert.Contains(cases[i, 1], messages[0]);
-				}
+					assertRefused(strButton, cases[i, 1]);
 			}
+			Assert.Equal("TFE 1.32 inactive!", main.LaActivated.Text);
+		}
+	
+		[Fact]
+		public void StartTFEOnANewInstallBacksUpTheGameAndInstallsTFE()
+		{
+			writeFile(strUser + "Data/user.txt");
+			Assert.Empty(click("buttonTFE"));
+			Assert.True(File.Exists(strGame + "sound/Gedudel.wav"));
+			foreach (string strFile in new string[] { "sound/music.wav", "Backup/avi/logosy.bik", "Backup/sound/music.wav", "Backup/UserFiles/Data/user.txt" })
+				Assert.True(File.Exists(strGame + strFile), strFile);
+			foreach (string strName in new string[] { "TFEActive", "Backup", "TFEStarted" })
+				Assert.Equal("1", flag(strName));
+			Assert.Equal("TFE 1.32 active!", main.LaActivated.Text);
+			Checkup checkup = (Checkup)typeof(TFEMain).GetField("m_Checkup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+			Assert.Equal(100, checkup.formLaunch.progressBarTotal.Value);
+		}
+
+		[Fact]
+		public void StartTADRestoresTheGameAndKeepsTheTFEUserFiles()
+		{
+			writeFile(strUser + "Data/user.txt");
+			click("buttonTFE");
+			// TFE's own user file, as the game writes it while TFE is active
+			writeFile(strUser + "Data/tfe.txt");
+			Assert.Empty(click("buttonTAD"));
+			Assert.False(File.Exists(strGame + "sound/Gedudel.wav"));
+			Assert.False(File.Exists(strUser + "Data/tfe.txt"));
+			foreach (string strFile in new string[] { strGame + "sound/music.wav", strUser + "Data/user.txt", strGame + "Backup/UserFilesTFE/Data/tfe.txt" })
+				Assert.True(File.Exists(strFile), strFile);
+			Assert.Equal("0", flag("TFEActive"));
+			Assert.Equal("TFE 1.32 inactive!", main.LaActivated.Text);
+
+			// Start TFE again: the backup is kept and TFE's user files come back.
+			Assert.Empty(click("buttonTFE"));
+			Assert.True(File.Exists(strUser + "Data/tfe.txt"));
+			Assert.False(File.Exists(strGame + "Backup/sound/Gedudel.wav"));
+			Assert.Equal("TFE 1.32 active!", main.LaActivated.Text);
+		}
+
+		[Fact]
+		public void IntegrityChecksRefuseFilesThatDoNotMatchTheFlags()
+		{
+			// No backup and TFE inactive, yet TFE's files in the game or in the user folder
+			writeFile(strGame + "sound/Gedudel.wav");
+			assertRefused("buttonTFE", "Integrity check for TAD files failed");
+			File.Delete(strGame + "sound/Gedudel.wav");
+			writeFile(strUser + "Data/tfe.txt");
+			assertRefused("buttonTFE", "Integrity check for TAD user files failed");
+			File.Delete(strUser + "Data/tfe.txt");
+			Assert.False(Directory.Exists(strGame + "Backup"));
+
+			// A backup that holds TFE's files
+			Registry.LocalMachine.OpenSubKey("SOFTWARE\\TELVALIN\\TFE", true).SetValue("Backup", "1");
+			writeFile(strGame + "Backup/avi/logosy.bik");
+			writeFile(strGame + "Backup/sound/Gedudel.wav");
+			assertRefused("buttonTAD", "Integrity check for backup failed");
+			Directory.Delete(strGame + "Backup", true);
+
+			// TFE's files in the game while the flags say inactive, and the flagged backup is gone
+			writeFile(strGame + "sound/Gedudel.wav");
+			assertRefused("buttonTAD", "no backup was found");
+			Assert.Equal("0", flag("Backup"));
+			Assert.Equal("1", flag("TFEActive"));
+		}
+
+		[Fact]
+		public void ACopyThatFailsStopsTheChain()
+		{
+			writeFile(strUser + "Data/user.txt");
+			// a file where the backup folder is to go
+			File.WriteAllText(strGame + "Backup", "in the way");
+			assertRefused("buttonTFE", "Copying failed");
+			foreach (string strName in new string[] { "TFEActive", "Backup", "TFEStarted" })
+				Assert.Equal("0", flag(strName));
+			Assert.False(File.Exists(strGame + "sound/Gedudel.wav"));
 			Assert.Equal("TFE 1.32 inactive!", main.LaActivated.Text);
 		}
 	}
