@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using TFELauncher;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -71,7 +70,7 @@ namespace TFELauncher.Tests
 			timer.Interval = 100;
 			timer.Tick += delegate
 			{
-				foreach (Form form in new List<Form>(Application.OpenForms.Cast<Form>()))
+				foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
 				{
 					FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
 					if (text != null && form.Visible)
@@ -89,7 +88,7 @@ namespace TFELauncher.Tests
 				Application.DoEvents();
 				Thread.Sleep(10);
 			}
-			timer.Stop();
+			timer.Dispose();
 			Assert.False(main.m_bLaunched, "the main window was not given back");
 			Assert.Equal(FormWindowState.Normal, main.WindowState);
 			return messages;
@@ -114,7 +113,7 @@ namespace TFELauncher.Tests
 			}
 			Assert.Equal("TFE 1.32 inactive!", main.LaActivated.Text);
 		}
-	
+
 		[Fact]
 		public void StartTFEOnANewInstallBacksUpTheGameAndInstallsTFE()
 		{
