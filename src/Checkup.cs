@@ -365,6 +365,7 @@ namespace TFELauncher
 				catch (Exception ex)
 				{
 					Debugger.LogError("TFE User Files delete",ex);
+					formLaunch.showDeleteError(ex);
 					return;
 				}
 			}
@@ -861,6 +862,7 @@ namespace TFELauncher
 				catch (Exception ex)
 				{
 					Debugger.LogError("TFE Files delete",ex);
+					formLaunch.showDeleteError(ex);
 					return;
 				}
 

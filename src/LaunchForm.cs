@@ -76,6 +76,20 @@ namespace TFELauncher
 			}
 		}
 
+		public void showDeleteError(Exception ex)
+		{
+			// Called by the worker threads when a delete fails.
+			if (InvokeRequired)
+			{
+				SetErrorCallback d = new SetErrorCallback(showDeleteError);
+				BeginInvoke(d, new object[] { ex });
+			}
+			else
+			{
+				showError("Deleting failed: " + ex.Message);
+			}
+		}
+
 		/// <summary>
 		/// Tells the user what is wrong and gives the main window back, so that he can try again
 		/// </summary>

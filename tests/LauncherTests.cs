@@ -54,6 +54,14 @@ namespace TFELauncher.Tests
 			File.WriteAllText(strFile, strFile);
 		}
 
+		/// <summary>
+		/// Sets or clears the immutable attribute, which makes a file undeletable even for root
+		/// </summary>
+		static void chattr(string strFlag, string strFile)
+		{
+			System.Diagnostics.Process.Start("chattr", strFlag + " \"" + strFile + "\"").WaitForExit();
+		}
+
 		static string flag(string strName)
 		{
 			return Registry.LocalMachine.OpenSubKey("SOFTWARE\\TELVALIN\\TFE").GetValue(strName).ToString();
@@ -136,6 +144,21 @@ namespace TFELauncher.Tests
 			click("buttonTFE");
 			// TFE's own user file, as the game writes it while TFE is active
 			writeFile(strUser + "Data/tfe.txt");
+			// A TFE file, then a TFE user file, that cannot be deleted stops the switch with a
+			// message; once it can, the switch is tried again.
+			foreach (string strFile in new string[] { strGame + "sound/Gedudel.wav", strUser + "Data/tfe.txt" })
+			{
+				chattr("+i", strFile);
+				try
+				{
+					assertRefused("buttonTAD", "Deleting failed");
+				}
+				finally
+				{
+					chattr("-i", strFile);
+				}
+				Assert.Equal("1", flag("TFEActive"));
+			}
 			Assert.Empty(click("buttonTAD"));
 			Assert.False(File.Exists(strGame + "sound/Gedudel.wav"));
 			Assert.False(File.Exists(strUser + "Data/tfe.txt"));
