@@ -150,11 +150,9 @@ namespace TFELauncher
         /// </summary>
         private long addToTotalSize(string strNode, string strPath)
         {
-            long lRequired;
             List<string> files = getFileListFromXML(strNode, strPath);
-            lRequired = getSizeFromList(files);
 
-            return lRequired;
+            return getSizeFromList(files);
         }
 
         private void AOEBackupDone()
