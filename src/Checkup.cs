@@ -158,7 +158,6 @@ namespace TFELauncher
         private void AOEBackupDone()
         {
             Debugger.Log("AOE backup done");
-            RegistryKey myReg = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("TELVALIN").OpenSubKey("TFE", true);
 
             updateLabelStatus("Copying TFE user files...");
             Debugger.Log("Preparing copy of TFE user files");
@@ -594,8 +593,6 @@ namespace TFELauncher
 		/// </summary>
 		private void doBackupAOEUserFiles()
 		{
-			RegistryKey myReg = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("TELVALIN").OpenSubKey("TFE", true);
-
 			string strUserPath = SpecialDirectories.MyDocuments + "\\My Games\\Age of Empires 3\\";
 
 			// get file list
